@@ -5,6 +5,8 @@ namespace Garlavex.PnS;
 public enum PnSErrorCode
 {
     Success = 0,
+    /// <summary>Same value as Success, the name the samples compare against.</summary>
+    PnSErrorOK = Success,
     InvalidArgument = -1,
     InvalidHandle = -2,
     NotConnected = -3,
@@ -31,6 +33,15 @@ public enum PnSEventLevel
 
 public enum PnSRuntimeErrorCode
 {
+    None = 0,
+    StackInitFailed = -1,
+    ConfigInvalid = -2,
+    ThreadCreateFailed = -3,
+    StateMismatch = -4,
+    PullPushFailed = -5,
+    DapInsertFailed = -6,
+    StackMissing = -8,
+    DiagParamInvalid = -9,
     Ok = 0,
     ErrInit = -1,
     ErrCfg = -2,
@@ -83,6 +94,26 @@ public enum PnSAddressArea
     Output = 2,
     Memory = 3,
     Db = 4,
+}
+
+/// <summary>PROFINET process data types read and written by ProcessDataArrayInstance.</summary>
+public enum PnSDataType
+{
+    Bool,
+    Integer8,
+    Integer16,
+    Integer32,
+    Integer64,
+    Unsigned8,
+    Unsigned16,
+    Unsigned32,
+    Unsigned64,
+    Real32,
+    Real64,
+    Byte,
+    Word,
+    DWord,
+    LWord,
 }
 
 public enum PnSAddressDataType

@@ -147,6 +147,26 @@ namespace Garlavex.PnS
             return new InputProcessDataInstance<T>(_owner, onChanged);
         }
 
+        /// <summary>
+        /// 输出过程数据结构体钉页: 返回直指实时 Q 负载的 ref T, 对字段赋值即在下个周期发出。
+        /// T 须为 Sequential/Pack=1、不含引用且不长于 OutputLength 的结构体; 否则抛出。
+        /// </summary>
+        public unsafe ref T OutputsMapping<T>() where T : struct
+        {
+            Type type = typeof(T);
+            StructLayoutAttribute sla = type.StructLayoutAttribute;
+            if (sla == null || sla.Value != LayoutKind.Sequential || sla.Pack != 1 || TypeContainsReferences(type))
+            {
+                throw LiveIoUnavailable("结构体 " + type.Name + " 须为 [StructLayout(LayoutKind.Sequential, Pack=1)] 且不含引用字段");
+            }
+            int size = System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
+            if (!_owner.TryGetLiveOutput(out IntPtr pointer, out int byteCount) || size > byteCount)
+            {
+                throw LiveIoUnavailable("实时 Q 区不可用或短于结构体 " + type.Name + " (" + size + " 字节)");
+            }
+            return ref System.Runtime.CompilerServices.Unsafe.AsRef<T>((void*)pointer);
+        }
+
         /// <summary>提交结构体写入 I 区 (同 <see cref="Write{T}(ref T)"/>)。</summary>
         public PnSErrorCode SubmitStruct<T>(ref T data) where T : struct
         {

@@ -1,4 +1,535 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+
 namespace Garlavex.PnS;
+
+/// <summary>
+/// RallaNo SDK 主入口: 经控制面 (服务) 查询状态与启停 IO 设备, 周期 I/Q 过程数据在本进程自己映射的过程映像上读写。
+/// </summary>
+public sealed class RallaNo : IDisposable
+{
+    private const string DefaultHost = "127.0.0.1";
+    private const int MonitorPeriodMs = 50;
+    private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+    private static readonly object LastErrorGate = new object();
+    private static string _lastError = "";
+    private static PnSErrorCode _lastErrorCode = PnSErrorCode.Success;
+
+    private readonly string _host;
+    private readonly int _port;
+    /// <summary>Guards the mapping, so no reader touches a view that Stop or Dispose is unmapping.</summary>
+    private readonly object _imageGate = new object();
+    private PnSSharedImage _image;
+    private Thread _monitor;
+    private volatile bool _monitorStop;
+
+    /// <summary>
+    /// Controller's view of the image: Output is what the controller sends (the device's I),
+    /// Input is what it receives (the device's Q).
+    /// </summary>
+    internal enum AddressKind
+    {
+        Input,
+        Output,
+    }
+
+    private RallaNo(string host, int port)
+    {
+        _host = host;
+        _port = port;
+        ProcessData = new PnSProcessData(this);
+    }
+
+    /// <summary>控制面是否就绪 (Linux: 等端口可连接, 不代为启动服务)。不抛, 原因见 <see cref="LastError"/>。</summary>
+    public static bool IsServiceReady
+    {
+        get
+        {
+            if (PnSControlPlane.EnsureReady(out string error))
+            {
+                return true;
+            }
+            SetLastError(PnSErrorCode.ServiceUnreachable, error);
+            return false;
+        }
+    }
+
+    public static bool ServiceConnected => QueryStatus()?.Connected ?? false;
+    public static PnSState ServiceState => QueryStatus() is { } status ? (PnSState)status.State : PnSState.None;
+    public static string ServiceWaitReason => QueryStatus()?.WaitReason ?? "";
+    public static string ServiceStatusMessage => QueryStatus()?.Message ?? "";
+
+    /// <summary>静态状态查询最近一次失败的原因。</summary>
+    public static string LastError
+    {
+        get { lock (LastErrorGate) return _lastError; }
+    }
+
+    public static PnSErrorCode LastErrorCode
+    {
+        get { lock (LastErrorGate) return _lastErrorCode; }
+    }
+
+    public static RallaNo Connect() => Connect(DefaultHost, PnSControlPlane.ApiPort);
+
+    /// <summary>连接控制面; 服务不应答时抛 <see cref="PnSServiceException"/>。</summary>
+    public static RallaNo Connect(string host, int port)
+    {
+        var driver = new RallaNo(host, port);
+        Request<PnSServiceStatus>(host, port, HttpMethod.Get, "status");
+        return driver;
+    }
+
+    /// <summary>服务端最近一次应答的错误文本 (启动被拒原因等)。</summary>
+    public string LastServiceError { get; private set; } = "";
+
+    public bool Attached
+    {
+        get { lock (_imageGate) return _image != null && _image.IsMapped; }
+    }
+
+    public bool IsRunning => WithImage(image => image.DriverState == (uint)PnSState.DataExchange, false);
+
+    /// <summary>主站是否已连接 (过程映像头)。</summary>
+    public bool Connected => WithImage(image => image.Connected, false);
+
+    public PnSProcessData ProcessData { get; }
+
+    public PnSEvents Events { get; } = new PnSEvents();
+
+    public PnSDiagnostics Diagnostics => new PnSDiagnostics(this);
+
+    /// <summary>请服务启动 IO 设备, 再在本进程映射过程映像。</summary>
+    public PnSErrorCode Start()
+    {
+        try
+        {
+            PnSServiceReply reply = Request<PnSServiceReply>(HttpMethod.Post, "start");
+            LastServiceError = reply.Error ?? "";
+            if (reply.Rc != (int)PnSErrorCode.Success)
+            {
+                return (PnSErrorCode)reply.Rc;
+            }
+        }
+        catch (PnSServiceException ex)
+        {
+            LastServiceError = ex.Message;
+            return ex.ErrorCode;
+        }
+
+        if (!PnSControlPlane.IsLocalHost(_host))
+        {
+            LastServiceError = "过程映像只能在服务所在本机映射 (host=" + _host + ")";
+            return PnSErrorCode.NotSupported;
+        }
+
+        lock (_imageGate)
+        {
+            if (_image != null)
+            {
+                return PnSErrorCode.Success;
+            }
+            var image = new PnSSharedImage();
+            try
+            {
+                image.Map();
+            }
+            catch (PnSKernelBusyException ex)
+            {
+                LastServiceError = ex.Message;
+                return PnSErrorCode.Busy;
+            }
+            catch (InvalidOperationException ex)
+            {
+                LastServiceError = ex.Message;
+                return PnSErrorCode.NotConnected;
+            }
+            _image = image;
+        }
+        StartMonitor();
+        return PnSErrorCode.Success;
+    }
+
+    /// <summary>解除本进程映射, 再请服务停止 IO 设备。</summary>
+    public PnSErrorCode Stop()
+    {
+        StopMonitor();
+        Unmap();
+        try
+        {
+            PnSServiceReply reply = Request<PnSServiceReply>(HttpMethod.Post, "stop");
+            LastServiceError = reply.Error ?? "";
+            return (PnSErrorCode)reply.Rc;
+        }
+        catch (PnSServiceException ex)
+        {
+            LastServiceError = ex.Message;
+            return ex.ErrorCode;
+        }
+    }
+
+    /// <summary>Q 区负载长度 (驱动配置的输出区长度减 3 字节前缀); 未启动为 0。</summary>
+    public int OutputLength => WithImage(image =>
+    {
+        uint area = image.ReadHeader().OutputAreaLength;
+        return area > 3 ? (int)area - 3 : 0;
+    }, 0);
+
+    /// <summary>自偏移 0 起写 Q。</summary>
+    public PnSErrorCode Write(byte[] data) => WriteLinearAreaInternal(AddressKind.Input, 0, data);
+
+    /// <summary>读全部 I。</summary>
+    public PnSErrorCode Read(out byte[] data) => ReadArea(PnSAddressArea.Input, out data);
+
+    /// <summary>读 I, 或 Q 的影子 (本机最近写下的输出)。</summary>
+    public PnSErrorCode ReadArea(PnSAddressArea area, out byte[] data)
+    {
+        data = null;
+        if (area != PnSAddressArea.Input && area != PnSAddressArea.Output)
+        {
+            return PnSErrorCode.InvalidArgument;
+        }
+        lock (_imageGate)
+        {
+            if (_image == null)
+            {
+                return PnSErrorCode.NotConnected;
+            }
+            data = area == PnSAddressArea.Input ? _image.ReadFromPlc(0) : _image.ReadToPlcShadow(0);
+            return PnSErrorCode.Success;
+        }
+    }
+
+    /// <summary>读 I 的一个字节。</summary>
+    public byte ByteAt(int offset)
+    {
+        PnSErrorCode rc = ReadLinearAreaInternal(AddressKind.Output, offset, 1, out byte[] data);
+        if (rc != PnSErrorCode.Success)
+        {
+            throw new InvalidOperationException("读 I 区字节失败: offset=" + offset + ", rc=" + rc);
+        }
+        return data[0];
+    }
+
+    /// <summary>写 Q 的一个字节。</summary>
+    public PnSErrorCode SetByteAt(int offset, byte value) => WriteLinearAreaInternal(AddressKind.Input, offset, new[] { value });
+
+    internal PnSErrorCode ReadLinearAreaInternal(AddressKind kind, int offset, int length, out byte[] data)
+    {
+        data = null;
+        PnSErrorCode rc = ReadArea(kind == AddressKind.Output ? PnSAddressArea.Input : PnSAddressArea.Output, out byte[] all);
+        if (rc != PnSErrorCode.Success)
+        {
+            return rc;
+        }
+        if (offset < 0 || length < 0)
+        {
+            return PnSErrorCode.InvalidArgument;
+        }
+        if (offset + length > all.Length)
+        {
+            return PnSErrorCode.LengthMismatch;
+        }
+        data = new byte[length];
+        Array.Copy(all, offset, data, 0, length);
+        return PnSErrorCode.Success;
+    }
+
+    internal PnSErrorCode WriteLinearAreaInternal(AddressKind kind, int offset, byte[] data)
+    {
+        // The controller's output is the device's I, which the device only reads.
+        if (kind == AddressKind.Output)
+        {
+            return PnSErrorCode.NotSupported;
+        }
+        if (data == null || offset < 0)
+        {
+            return PnSErrorCode.InvalidArgument;
+        }
+        lock (_imageGate)
+        {
+            if (_image == null)
+            {
+                return PnSErrorCode.NotConnected;
+            }
+            if (offset + data.Length > OutputLength)
+            {
+                return PnSErrorCode.LengthMismatch;
+            }
+            _image.WriteToPlc(offset, data, 0);
+            return PnSErrorCode.Success;
+        }
+    }
+
+    /// <summary>Live Q payload for OutputsMapping; the pointer is valid until Stop or Dispose.</summary>
+    internal bool TryGetLiveOutput(out IntPtr pointer, out int byteCount)
+    {
+        lock (_imageGate)
+        {
+            pointer = IntPtr.Zero;
+            byteCount = 0;
+            return _image != null && _image.TryGetLivePayload(output: true, payloadLength: 0, out pointer, out byteCount);
+        }
+    }
+
+    /// <summary>服务端诊断快照; 服务不应答时抛 <see cref="PnSServiceException"/>。</summary>
+    public PnSDiagSnapshot DiagSnapshot => Request<PnSDiagSnapshot>(HttpMethod.Get, "diag");
+
+    public List<PnSAlarmItem> Alarms => Request<List<PnSAlarmItem>>(HttpMethod.Get, "alarms");
+
+    public List<PnSAlarmItem> AlarmHistory => Request<List<PnSAlarmItem>>(HttpMethod.Get, "alarms/history");
+
+    public PnSUserRecords Records => Request<PnSUserRecords>(HttpMethod.Get, "records");
+
+    /// <summary>
+    /// IOxS bytes from the image: the input area's IOPS prefix, its trailing IOCS (the controller's
+    /// consumer status for Q) and the output area's prefix.
+    /// </summary>
+    public PnSIoStatus IoStatus
+    {
+        get
+        {
+            lock (_imageGate)
+            {
+                if (_image == null)
+                {
+                    return PnSIoStatus.Empty;
+                }
+                byte[] inputIops = _image.ReadControllerIops();
+                byte[] outputIocs = Array.Empty<byte>();
+                byte[] outputIops = Array.Empty<byte>();
+                bool inputValid = _image.TryGetLivePayload(output: false, payloadLength: 0, out IntPtr input, out int inputCount);
+                if (inputValid)
+                {
+                    outputIocs = new[] { Marshal.ReadByte(input, inputCount) };
+                }
+                bool outputValid = _image.TryGetLivePayload(output: true, payloadLength: 0, out IntPtr output, out _);
+                if (outputValid)
+                {
+                    outputIops = new byte[3];
+                    Marshal.Copy(IntPtr.Subtract(output, 3), outputIops, 0, 3);
+                }
+                return new PnSIoStatus(inputIops, Array.Empty<byte>(), outputIops, outputIocs, inputValid, outputValid);
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            StopMonitor();
+            Unmap();
+        }
+        catch (Exception ex)
+        {
+            string stack = ex.StackTrace ?? string.Empty;
+            Trace.TraceError("[Garlavex.PnS.RallaNo] Dispose 失败 (已忽略): {0}: {1}\n{2}",
+                ex.GetType().Name, ex.Message, stack.Length > 500 ? stack.Substring(0, 500) : stack);
+        }
+    }
+
+    private void Unmap()
+    {
+        lock (_imageGate)
+        {
+            _image?.Dispose();
+            _image = null;
+        }
+    }
+
+    private T WithImage<T>(Func<PnSSharedImage, T> read, T fallback)
+    {
+        lock (_imageGate)
+        {
+            return _image == null ? fallback : read(_image);
+        }
+    }
+
+    private void StartMonitor()
+    {
+        _monitorStop = false;
+        _monitor = new Thread(MonitorLoop) { IsBackground = true, Name = "Garlavex.PnS.RallaNo.Events" };
+        _monitor.Start();
+    }
+
+    private void StopMonitor()
+    {
+        _monitorStop = true;
+        Thread monitor = _monitor;
+        _monitor = null;
+        if (monitor != null && monitor != Thread.CurrentThread)
+        {
+            monitor.Join(2000);
+        }
+    }
+
+    /// <summary>Raises each event when its value differs from the last one seen (the first reading counts as a change).</summary>
+    private void MonitorLoop()
+    {
+        bool? connected = null, linkUp = null;
+        uint? state = null;
+        int? iopsBad = null;
+        int errorCode = 0;
+        bool everConnected = false;
+        while (!_monitorStop)
+        {
+            try
+            {
+                PnSSharedImage.Header header;
+                lock (_imageGate)
+                {
+                    if (_image == null)
+                    {
+                        return;
+                    }
+                    header = _image.ReadHeader();
+                }
+                PnSIoStatus io = IoStatus;
+                bool nowConnected = header.Connected != 0;
+                everConnected |= nowConnected;
+                if (nowConnected != connected)
+                {
+                    connected = nowConnected;
+                    Events.RaiseConnected(nowConnected, everConnected);
+                }
+                if ((header.LinkUp != 0) != linkUp)
+                {
+                    linkUp = header.LinkUp != 0;
+                    Events.RaiseLink(linkUp.Value);
+                }
+                if (header.State != state)
+                {
+                    Events.RaiseState(state.HasValue ? ToState(state.Value) : PnSState.None, ToState(header.State));
+                    state = header.State;
+                }
+                int bad = CountNotGood(io.InputIops) + CountNotGood(io.OutputIops);
+                if (bad != iopsBad)
+                {
+                    iopsBad = bad;
+                    Events.RaiseIoStatus(bad);
+                }
+                PnSServiceStatus status = Request<PnSServiceStatus>(HttpMethod.Get, "status");
+                if (status.ErrorCode != errorCode)
+                {
+                    errorCode = status.ErrorCode;
+                    Events.RaiseError(errorCode, PnSErrorCodeInfo.GetRuntimeMessage(errorCode));
+                }
+            }
+            catch (Exception ex)
+            {
+                string stack = ex.StackTrace ?? string.Empty;
+                Trace.TraceError("[Garlavex.PnS.RallaNo] 事件监视读取失败: {0}: {1}\n{2}",
+                    ex.GetType().Name, ex.Message, stack.Length > 500 ? stack.Substring(0, 500) : stack);
+            }
+            Thread.Sleep(MonitorPeriodMs);
+        }
+    }
+
+    private static PnSState ToState(uint raw)
+        => Enum.IsDefined(typeof(PnSState), (int)raw) ? (PnSState)raw : PnSState.Unknown;
+
+    private static int CountNotGood(byte[] ioxs)
+    {
+        int bad = 0;
+        foreach (byte b in ioxs)
+        {
+            if (!PnSIoStatus.IsGood(b)) bad++;
+        }
+        return bad;
+    }
+
+    private static PnSServiceStatus QueryStatus()
+    {
+        try
+        {
+            return Request<PnSServiceStatus>(DefaultHost, PnSControlPlane.ApiPort, HttpMethod.Get, "status");
+        }
+        catch (PnSServiceException ex)
+        {
+            SetLastError(ex.ErrorCode, ex.Message);
+            return null;
+        }
+    }
+
+    private static void SetLastError(PnSErrorCode code, string message)
+    {
+        lock (LastErrorGate)
+        {
+            _lastErrorCode = code;
+            _lastError = message ?? "";
+        }
+    }
+
+    private T Request<T>(HttpMethod method, string path) => Request<T>(_host, _port, method, path);
+
+    /// <summary>One control-plane call with the internal API header; any failure throws PnSServiceException.</summary>
+    internal static T Request<T>(string host, int port, HttpMethod method, string path)
+    {
+        using var request = new HttpRequestMessage(method, new UriBuilder("http", host, port, path).Uri);
+        request.Headers.TryAddWithoutValidation(PnSControlPlane.InternalApiHeaderName, PnSControlPlane.InternalApiHeaderValue);
+        HttpResponseMessage response;
+        try
+        {
+            response = Http.Send(request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+        {
+            throw new PnSServiceException(PnSErrorCode.ServiceUnreachable,
+                "控制面不可达 (" + host + ":" + port + "): " + ex.Message, ex);
+        }
+        using (response)
+        {
+            using var reader = new StreamReader(response.Content.ReadAsStream());
+            string body = reader.ReadToEnd();
+            if (!response.IsSuccessStatusCode)
+            {
+                PnSServiceReply refusal = TryParse<PnSServiceReply>(body);
+                throw new PnSServiceException(
+                    response.StatusCode == System.Net.HttpStatusCode.Unauthorized ? PnSErrorCode.InvalidHandle : PnSErrorCode.NativeError,
+                    "控制面拒绝请求 " + path + " (HTTP " + (int)response.StatusCode + "): " + (refusal?.Error ?? body));
+            }
+            return TryParse<T>(body) ?? throw new PnSServiceException(PnSErrorCode.NativeError, "控制面应答无法解析: " + path);
+        }
+    }
+
+    private static T TryParse<T>(string body)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<T>(body);
+        }
+        catch (JsonException)
+        {
+            return default;
+        }
+    }
+}
+
+/// <summary>控制面状态应答。</summary>
+internal sealed class PnSServiceStatus
+{
+    public int State { get; set; }
+    public bool Connected { get; set; }
+    public string WaitReason { get; set; } = "";
+    public string Message { get; set; } = "";
+    public int ErrorCode { get; set; }
+}
+
+/// <summary>控制面启停等操作的应答: Rc 为 PnSErrorCode。</summary>
+internal sealed class PnSServiceReply
+{
+    public int Rc { get; set; }
+    public string Error { get; set; } = "";
+}
+
+/// <summary>控制面许可应答: Status 为 PnSLicenseStatus。</summary>
+internal sealed class PnSLicenseReply
+{
+    public int Status { get; set; }
+}
 
 /// <summary>IM 签名快照。</summary>
 public sealed class PnSImData

@@ -25,3 +25,15 @@ internal enum RegistryValueOptions
     None,
     DoNotExpandEnvironmentNames,
 }
+
+internal enum RegistryValueKind
+{
+    None = -1,
+    Unknown = 0,
+    String = 1,
+    ExpandString = 2,
+    Binary = 3,
+    DWord = 4,
+    MultiString = 7,
+    QWord = 11,
+}
