@@ -50,6 +50,11 @@ public sealed class LicenseTests : IDisposable
         }
     }
 
+    /// <summary>Replaces the used time in the ledger file, as a user editing it by hand would.</summary>
+    private static void SetUsedTime(string path, string text)
+        => File.WriteAllText(path, System.Text.RegularExpressions.Regex.Replace(
+            File.ReadAllText(path), "(\"TrialPersistUsedMs\":\\{[^}]*\"Text\":\")\\d+", "${1}" + text));
+
     [Fact]
     public void FreshStateIsTrialAndStarts()
     {
@@ -65,10 +70,7 @@ public sealed class LicenseTests : IDisposable
     public void DamagedLedgerOrDeletedBootMarkFailsAndRefusesStart()
     {
         Assert.Equal((int)PnSLicenseStatus.Trial, Authorization.LicenseVerdict);
-        WithFileChanged(LedgerFile,
-            path => File.WriteAllText(path, System.Text.RegularExpressions.Regex.Replace(
-                File.ReadAllText(path), "(\"TrialPersistUsedMs\":\\{[^}]*\"Text\":\")\\d+", "${1}12x")),
-            () => AssertRefused(PnSLicenseStatus.Failed));
+        WithFileChanged(LedgerFile, path => SetUsedTime(path, "12x"), () => AssertRefused(PnSLicenseStatus.Failed));
         WithFileChanged(TrialLedgerSeal.BootMarkFilePath, File.Delete, () => AssertRefused(PnSLicenseStatus.Failed));
         Assert.Equal(PnSErrorCode.Success, _driver.Start());
     }
@@ -77,10 +79,7 @@ public sealed class LicenseTests : IDisposable
     public void UsedTimeChangedByHandIsExpired()
     {
         Assert.Equal((int)PnSLicenseStatus.Trial, Authorization.LicenseVerdict);
-        WithFileChanged(LedgerFile,
-            path => File.WriteAllText(path, System.Text.RegularExpressions.Regex.Replace(
-                File.ReadAllText(path), "(\"TrialPersistUsedMs\":\\{[^}]*\"Text\":\")\\d+", "${1}1")),
-            () =>
+        WithFileChanged(LedgerFile, path => SetUsedTime(path, "1"), () =>
             {
                 Assert.Equal(TrialLedgerVerdict.Intact, TrialLedgerSeal.Probe().Verdict);
                 AssertRefused(PnSLicenseStatus.Expired);

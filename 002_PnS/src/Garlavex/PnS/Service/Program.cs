@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 
+#pragma warning disable CA1416
+
 namespace Garlavex.PnS.Service;
 
 /// <summary>
