@@ -67,12 +67,17 @@ public sealed class LicenseTests : IDisposable
     }
 
     [Fact]
-    public void DamagedLedgerOrDeletedBootMarkFailsAndRefusesStart()
+    public void DamagedLedgerOrDeletedBootMarkFailsAndRefusesEveryStart()
     {
         Assert.Equal((int)PnSLicenseStatus.Trial, Authorization.LicenseVerdict);
         WithFileChanged(LedgerFile, path => SetUsedTime(path, "12x"), () => AssertRefused(PnSLicenseStatus.Failed));
         WithFileChanged(TrialLedgerSeal.BootMarkFilePath, File.Delete, () => AssertRefused(PnSLicenseStatus.Failed));
         Assert.Equal(PnSErrorCode.Success, _driver.Start());
+        WithFileChanged(LedgerFile, path => SetUsedTime(path, "12x"), () =>
+            {
+                Assert.Equal(PnSErrorCode.NotSupported, _driver.Start());
+                Assert.Contains(nameof(PnSLicenseStatus.Failed), _driver.LastServiceError);
+            });
     }
 
     [Fact]

@@ -13,42 +13,47 @@ namespace Garlavex.PnS;
 internal static class PnSAuthorization
 {
     internal const string PurchaseUrl = "https://www.garlavex.com/pns/purchase";
+    // 原生试用账本经同一临时文件改写: 许可判定一次只走一个。
+    private static readonly object LedgerGate = new object();
 
     internal static PnSLicenseStatus LicenseStatus
     {
         get
         {
-            try
+            lock (LedgerGate)
             {
-                string certificate;
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LicenseRegistryConst.RegistryPath, false))
+                try
                 {
-                    certificate = key?.GetValue(LicenseRegistryConst.CertificateValueName) as string;
-                }
-                if (!string.IsNullOrWhiteSpace(certificate))
-                {
-                    PnSLicenseCertificate parsed = JsonSerializer.Deserialize<PnSLicenseCertificate>(certificate);
-                    if (parsed == null || !parsed.IsProductTypeAllowed())
+                    string certificate;
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LicenseRegistryConst.RegistryPath, false))
                     {
+                        certificate = key?.GetValue(LicenseRegistryConst.CertificateValueName) as string;
+                    }
+                    if (!string.IsNullOrWhiteSpace(certificate))
+                    {
+                        PnSLicenseCertificate parsed = JsonSerializer.Deserialize<PnSLicenseCertificate>(certificate);
+                        if (parsed == null || !parsed.IsProductTypeAllowed())
+                        {
+                            return PnSLicenseStatus.Failed;
+                        }
+                        return PnSLicenseNative.VerifyCert(certificate) == 1 ? PnSLicenseStatus.Verified : PnSLicenseStatus.Failed;
+                    }
+
+                    TrialLedgerProbe probe = TrialLedgerSeal.Probe();
+                    if (probe.Verdict == TrialLedgerVerdict.Tampered)
+                    {
+                        Trace.TraceError("[Garlavex.PnS.PnSAuthorization] 试用账本被动过: {0}", probe.Reason);
                         return PnSLicenseStatus.Failed;
                     }
-                    return PnSLicenseNative.VerifyCert(certificate) == 1 ? PnSLicenseStatus.Verified : PnSLicenseStatus.Failed;
+                    return PnSLicenseNative.GateTrialRemainingMs() > 0 ? PnSLicenseStatus.Trial : PnSLicenseStatus.Expired;
                 }
-
-                TrialLedgerProbe probe = TrialLedgerSeal.Probe();
-                if (probe.Verdict == TrialLedgerVerdict.Tampered)
+                catch (Exception ex)
                 {
-                    Trace.TraceError("[Garlavex.PnS.PnSAuthorization] 试用账本被动过: {0}", probe.Reason);
+                    string stack = ex.StackTrace ?? string.Empty;
+                    Trace.TraceError("[Garlavex.PnS.PnSAuthorization] 许可判定失败: {0}: {1}\n{2}",
+                        ex.GetType().Name, ex.Message, stack.Length > 500 ? stack.Substring(0, 500) : stack);
                     return PnSLicenseStatus.Failed;
                 }
-                return PnSLicenseNative.GateTrialRemainingMs() > 0 ? PnSLicenseStatus.Trial : PnSLicenseStatus.Expired;
-            }
-            catch (Exception ex)
-            {
-                string stack = ex.StackTrace ?? string.Empty;
-                Trace.TraceError("[Garlavex.PnS.PnSAuthorization] 许可判定失败: {0}: {1}\n{2}",
-                    ex.GetType().Name, ex.Message, stack.Length > 500 ? stack.Substring(0, 500) : stack);
-                return PnSLicenseStatus.Failed;
             }
         }
     }

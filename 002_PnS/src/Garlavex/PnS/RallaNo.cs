@@ -60,6 +60,8 @@ public sealed class RallaNo : IDisposable
     public static PnSState ServiceState => QueryStatus() is { } status ? (PnSState)status.State : PnSState.None;
     public static string ServiceWaitReason => QueryStatus()?.WaitReason ?? "";
     public static string ServiceStatusMessage => QueryStatus()?.Message ?? "";
+    /// <summary>服务端原始运行时错误码 (PnSRuntimeErrorCode 的原始值); 服务不应答时为 0。</summary>
+    public static int ErrorCodeRaw => QueryStatus()?.ErrorCode ?? 0;
 
     /// <summary>静态状态查询最近一次失败的原因。</summary>
     public static string LastError

@@ -10,6 +10,8 @@ namespace Garlavex.PnS.Service;
 internal sealed class PnSIoDevice
 {
     private const int MonitorPeriodMs = 100;
+    // 运行期许可复核周期: 试用账本只在许可判定时计入运行时长。
+    private const int LicenseCheckPeriodMs = 60000;
     private const int HistoryLimit = 256;
     // 报警类型码 = 下标 + 1 (StackAlarmLastType)
     private static readonly string[] AlarmIds = { "LinkDown", "ConnectionLost", "WatchdogTrip", "InputIopsBad" };
@@ -23,7 +25,7 @@ internal sealed class PnSIoDevice
     private int _errorCode;
     private string _lastError = "";
     private bool _everConnected;
-    private ulong _lastHeartbeat, _lastTrips, _missedTicks, _raised, _cleared;
+    private ulong _lastHeartbeat, _lastTrips, _missedTicks, _raised, _cleared, _ticks;
     private uint _lastAlarmType, _alarmSeq;
 
     internal PnSIoDevice(PnSUserRecords records)
@@ -73,15 +75,16 @@ internal sealed class PnSIoDevice
     {
         lock (_gate)
         {
-            if (_image != null)
-            {
-                return new PnSServiceReply();
-            }
             PnSLicenseStatus license = PnSAuthorization.LicenseStatus;
             if (!IsLicensed(license))
             {
                 _lastError = LicenseRefusal(license);
                 return new PnSServiceReply { Rc = (int)PnSErrorCode.NotSupported, Error = _lastError };
+            }
+            if (_image != null)
+            {
+                _lastError = "";
+                return new PnSServiceReply();
             }
 
             var image = new PnSSharedImage();
@@ -105,7 +108,7 @@ internal sealed class PnSIoDevice
             _lastError = "";
             _everConnected = false;
             _current.Clear();
-            _missedTicks = _raised = _cleared = 0;
+            _missedTicks = _raised = _cleared = _ticks = 0;
             _monitor = new Timer(_ => Tick(), null, 0, MonitorPeriodMs);
             Console.WriteLine("IO 设备已挂接过程映像 /dev/darrart_pns");
             return new PnSServiceReply();
@@ -215,6 +218,17 @@ internal sealed class PnSIoDevice
             if (_image == null)
             {
                 return;
+            }
+            if (++_ticks % (LicenseCheckPeriodMs / MonitorPeriodMs) == 0)
+            {
+                PnSLicenseStatus license = PnSAuthorization.LicenseStatus;
+                if (!IsLicensed(license))
+                {
+                    Stop();
+                    _lastError = LicenseRefusal(license);
+                    Console.WriteLine(_lastError);
+                    return;
+                }
             }
             try
             {
