@@ -36,9 +36,10 @@ public sealed class RulesTests
     }
 
     [Fact]
-    public void AddressRangeComparesTheSpanOnly()
+    public void AddressRangeCountsTheOffset()
     {
-        PnSAddress.Parse("IW100").ValidateRange(2);
+        PnSAddress.Parse("QW14").ValidateRange(16);
+        Assert.Throws<ArgumentOutOfRangeException>(() => PnSAddress.Parse("IW100").ValidateRange(2));
         Assert.Throws<ArgumentOutOfRangeException>(() => PnSAddress.Parse("ID0").ValidateRange(3));
     }
 
@@ -67,11 +68,11 @@ public sealed class RulesTests
             """));
 
         Assert.Equal(3, variables.Count);
-        Assert.Equal("QD0", variables.GetVariable("m1.s.speed")!.Address);
+        Assert.Equal("ID0", variables.GetVariable("m1.s.speed")!.Address);
         PnSVariable lamp = variables.GetVariable("M1.S.Lamp")!;
-        Assert.Equal(("IB1", "I1.0", PnSIoDirection.Output), (lamp.Address, lamp.BitAddress, lamp.Direction));
+        Assert.Equal(("QB1", "Q1.0", PnSIoDirection.Output), (lamp.Address, lamp.BitAddress, lamp.Direction));
         PnSVariable level = variables.GetVariable("M2.S.Level")!;
-        Assert.Equal((6, "QW6"), (level.ImageOffset, level.Address));
+        Assert.Equal((6, "IW6"), (level.ImageOffset, level.Address));
         Assert.Equal(new[] { "M1.S.Speed", "M1.S.Lamp" }, variables.SuggestVariables("M1.").Select(v => v.Name));
         Assert.Equal(new[] { "M2.S.Level" }, variables.SuggestVariables("M2.S.l").Select(v => v.Name));
         Assert.Null(variables.GetVariable("M1.S.None"));

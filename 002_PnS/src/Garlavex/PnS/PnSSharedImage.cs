@@ -214,10 +214,11 @@ namespace Garlavex.PnS
                         "过程数据通道尺寸不符: 实际 " + size.ToString() + " < 契约 " + SharedMemorySize.ToString());
                 }
 
-                // The handle and view are stored before ValidateHeader runs, so that its Dispose
-                // call can release them on a mismatch.
+                // The handle and view are stored, and _disposed is reset, before ValidateHeader
+                // runs, so that its Dispose call can release them on a mismatch.
                 _section = h;
                 _view = baseAddr;
+                _disposed = false;
                 ValidateHeader();
             }
             finally

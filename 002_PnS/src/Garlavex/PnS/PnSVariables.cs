@@ -281,8 +281,8 @@ namespace Garlavex.PnS
 
             int imageOffset = (isOutput ? outputImageOffset : inputImageOffset) + slotOffset;
 
-            // 绝对地址: 输出项前缀 I, 输入项前缀 Q; 对齐的 2/4 字节项落 W/D
-            string prefix = isOutput ? "I" : "Q";
+            // 绝对地址: 输出项前缀 Q, 输入项前缀 I; 对齐的 2/4 字节项落 W/D
+            string prefix = isOutput ? "Q" : "I";
             string address = prefix + "B" + imageOffset.ToString(CultureInfo.InvariantCulture);
             PnSAddressDataType dataType = PnSAddressDataType.Byte;
             // Only naturally aligned items get a word or dword address. For example, a 2-byte item

@@ -670,7 +670,7 @@ public sealed class PnSAddress
     };
     /// <summary>
     /// Bytes an address needs inside the image, e.g. Bit and Byte give 1, Word 2, DWord 4.
-    /// ValidateRange compares only this span with the image length and ignores ByteOffset.
+    /// ValidateRange compares ByteOffset plus this span with the image length.
     /// </summary>
     public int SpanBytes => DataType == PnSAddressDataType.Bit ? 1 : DataLengthBytes;
     public bool IsBit => DataType == PnSAddressDataType.Bit;
@@ -727,9 +727,9 @@ public sealed class PnSAddress
         char kind = '\0';
         // Length >= 2 means a lone "B" after the area letter stays in rest and then fails as a
         // missing offset instead of yielding an empty number.
-        if (rest.Length >= 2 && (rest[0] == 'B' || rest[0] == 'W' || rest[0] == 'D'))
+        if (rest.Length >= 2 && "BWD".IndexOf(char.ToUpperInvariant(rest[0])) >= 0)
         {
-            kind = rest[0];
+            kind = char.ToUpperInvariant(rest[0]);
             rest = rest.Substring(1);
         }
 
@@ -770,16 +770,16 @@ public sealed class PnSAddress
     }
 
     /// <summary>
-    /// The image length must be non-negative. The check compares the span only, so "IW100" passes
-    /// against an image of length 2.
+    /// The image length must be non-negative. The check counts the offset with the span, so "IW100"
+    /// fails against an image of length 2.
     /// </summary>
     public void ValidateRange(int imageLength)
     {
         if (imageLength < 0) throw new ArgumentOutOfRangeException(nameof(imageLength));
         var span = SpanBytes;
-        if (span > imageLength)
+        if ((long)ByteOffset + span > imageLength)
             throw new ArgumentOutOfRangeException(nameof(imageLength),
-                $"地址 {Original} 需要 {span} 字节, 超过过程映像长度 {imageLength}");
+                $"地址 {Original} 需要偏移 {ByteOffset} 起 {span} 字节, 超过过程映像长度 {imageLength}");
     }
 
     private static bool IsAllDigits(string s)

@@ -173,7 +173,7 @@ internal sealed class RegistryKey : IDisposable
             case nameof(RegistryValueKind.QWord):
                 return entry.Number is long lng2 ? lng2 : defaultValue;
             case nameof(RegistryValueKind.Binary):
-                return string.IsNullOrEmpty(entry.Base64) ? defaultValue : Convert.FromBase64String(entry.Base64);
+                return entry.Base64 is null ? defaultValue : Convert.FromBase64String(entry.Base64);
             case nameof(RegistryValueKind.MultiString):
                 // Missing strings give an empty array rather than the default, so callers always
                 // get a string[] for this kind.
