@@ -194,7 +194,7 @@ namespace Garlavex.PnS
             // Lazy<T> in its default mode runs the factory once and also caches an exception from
             // it. After a missing export, every later .Value rethrows the same
             // EntryPointNotFoundException.
-            return new Lazy<T>(() => (T)(object)BindNow(typeof(T), windowsEntryPoint, linuxSymbol));
+            return new Lazy<T>(() => (T)BindNow(typeof(T), windowsEntryPoint, linuxSymbol));
         }
 
         private static Delegate BindNow(Type delegateType, string windowsEntryPoint, string linuxSymbol)

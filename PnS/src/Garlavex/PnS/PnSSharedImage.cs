@@ -432,7 +432,7 @@ namespace Garlavex.PnS
             // This is the writable payload window after the 3-byte prefix. For example,
             // OutputAreaLength 10 gives 7 bytes, and a positive payloadLength replaces it.
             uint payloadOnlyLength = outputLength > PpmSlot1DataOffset
-                ? (uint)(outputLength - PpmSlot1DataOffset)
+                ? outputLength - PpmSlot1DataOffset
                 : 0U;
             uint length = payloadLength > 0 ? (uint)payloadLength : payloadOnlyLength;
             // offset may equal length. This allows a zero-length write at the end, which still
@@ -466,7 +466,7 @@ namespace Garlavex.PnS
 
             // The end is computed in ulong, so a large header offset plus payload cannot wrap
             // before it is compared to SharedMemorySize.
-            ulong payloadAddress = (ulong)(outputOffset + PpmSlot1DataOffset);
+            ulong payloadAddress = outputOffset + PpmSlot1DataOffset;
             ulong endAddress = payloadAddress + (ulong)offset + (ulong)toWrite;
             if (toWrite > 0 && endAddress > SharedMemorySize)
             {

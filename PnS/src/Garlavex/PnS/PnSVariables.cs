@@ -371,7 +371,7 @@ namespace Garlavex.PnS
             ushort value;
             // Trim is needed because NumberStyles.None rejects surrounding whitespace. Any invalid
             // or out-of-range text yields null, which callers treat as absent.
-            return ushort.TryParse(text!.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out value) ? value : (ushort?)null;
+            return ushort.TryParse(text!.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out value) ? value : null;
         }
 
         private static int? ParseXmlInt(string? text)
@@ -382,7 +382,7 @@ namespace Garlavex.PnS
             }
 
             int value;
-            return int.TryParse(text!.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out value) ? value : (int?)null;
+            return int.TryParse(text!.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out value) ? value : null;
         }
     }
 }
