@@ -13,7 +13,7 @@ namespace Garlavex.PnS.Tests;
 /// </summary>
 public sealed class ServiceFixture : IDisposable
 {
-    internal const string Device = "/dev/darrart_pns";
+    internal const string Device = PnSNativeLibrary.LinuxDeviceNode;
     private static readonly string Out = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
     private readonly Process _stub;
     private Process _host;
@@ -36,7 +36,7 @@ public sealed class ServiceFixture : IDisposable
             </PnSConfig>
             """);
         _stub = Launch("dotnet", Path.Combine(Out, "stubs", "darrart_pns", "darrart_pns.dll"));
-        WaitUntil(() => File.Exists(Device) && new FileInfo(Device).Length == 3104, "stand-in node");
+        WaitUntil(() => File.Exists(Device) && new FileInfo(Device).Length == PnSSharedImage.SharedMemorySize, "stand-in node");
         StartHost();
     }
 

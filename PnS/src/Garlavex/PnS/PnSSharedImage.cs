@@ -40,7 +40,7 @@ namespace Garlavex.PnS
         /// </summary>
         private const int CpmTrailingIoxs = 1;
         // 输出 (PPM) 映像: 负载自偏移 3 起.
-        private const int PpmSlot1DataOffset = 3;
+        internal const int PpmSlot1DataOffset = 3;
         // Header 的总字节数.
         private const int HeaderSize = 224;
         // Header.OutputDirty 的字节偏移.
@@ -133,7 +133,7 @@ namespace Garlavex.PnS
             // This is the full image: the header plus two 1440-byte IO areas. When the layout
             // check passes, that is 224 + 2880 = 3104 bytes. All bounds checks in this class
             // measure against it.
-            get { return (uint)(Marshal.SizeOf(typeof(Header)) + 2880); }
+            get { return (uint)Marshal.SizeOf(typeof(Header)) + 2 * MaxIoData; }
         }
 
         internal void Map()
@@ -253,7 +253,7 @@ namespace Garlavex.PnS
         // open(2) 失败时抛可读诊断 (含内核 EBUSY 专属门).
         private static int OpenLinuxDevice()
         {
-            const string node = "/dev/darrart_pns";
+            const string node = PnSNativeLibrary.LinuxDeviceNode;
             int fd;
             int errorCode;
             do
@@ -294,7 +294,7 @@ namespace Garlavex.PnS
                 close(fd);
                 if (errorCode == EBUSY)
                 {
-                    throw new PnSKernelBusyException("/dev/darrart_pns");
+                    throw new PnSKernelBusyException(PnSNativeLibrary.LinuxDeviceNode);
                 }
 
                 throw new InvalidOperationException(

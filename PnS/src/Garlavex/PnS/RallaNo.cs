@@ -176,7 +176,7 @@ public sealed class RallaNo : IDisposable
     public int OutputLength => WithImage(image =>
     {
         uint area = image.ReadHeader().OutputAreaLength;
-        return area > 3 ? (int)area - 3 : 0;
+        return area > PnSSharedImage.PpmSlot1DataOffset ? (int)area - PnSSharedImage.PpmSlot1DataOffset : 0;
     }, 0);
 
     /// <summary>自偏移 0 起写 Q。</summary>
@@ -310,8 +310,8 @@ public sealed class RallaNo : IDisposable
                 bool outputValid = _image.TryGetLivePayload(output: true, payloadLength: 0, out IntPtr output, out _);
                 if (outputValid)
                 {
-                    outputIops = new byte[3];
-                    Marshal.Copy(IntPtr.Subtract(output, 3), outputIops, 0, 3);
+                    outputIops = new byte[PnSSharedImage.PpmSlot1DataOffset];
+                    Marshal.Copy(IntPtr.Subtract(output, outputIops.Length), outputIops, 0, outputIops.Length);
                 }
                 return new PnSIoStatus(inputIops, Array.Empty<byte>(), outputIops, outputIocs, inputValid, outputValid);
             }
