@@ -4,7 +4,7 @@ namespace Garlavex.PnS;
 // PnS 驱动镜像层常量。
 internal static class DriverImageConst
 {
-    // Linux 的第一版 HelloWorld 模块常量
+    // Linux 模块常量
     // 模块名只放 leaf 名称，保留 ko 后缀用于准备态检查
     internal const string LinuxModuleName      = "darrart_pns";
     /// <summary>

@@ -664,13 +664,13 @@ namespace Garlavex.PnS
         {
             // This evaluates to 4. The result is 0 only when the captured area is shorter than 4
             // bytes.
-            int iocsOffset = Math.Min(CpmSlot1DataOffset, CpmMaxIoxsPrefix);
-            if (iocsOffset > cSdu.Length)
+            int payloadOffset = Math.Min(CpmSlot1DataOffset, CpmMaxIoxsPrefix);
+            if (payloadOffset > cSdu.Length)
             {
-                iocsOffset = 0;
+                payloadOffset = 0;
             }
 
-            return iocsOffset;
+            return payloadOffset;
         }
 
         private byte[] CopyArea(uint offset, uint length)
